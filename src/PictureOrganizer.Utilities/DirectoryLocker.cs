@@ -179,7 +179,7 @@ namespace PictureOrganizer.Utilities
             writer.WriteStartElement("folder");
             writer.WriteAttributeString("name", dirPath);
 
-            string iniPath = dirPath + "\\order.ini";
+            string iniPath = Path.Combine(dirPath, "order.ini");
             if (!File.Exists(iniPath))
             {
                 errors +=PrepareLockDictionaryWithoutIni(dirPath, writer, ref lockBeginNum, destFolder);

@@ -101,6 +101,30 @@ namespace PictureOrganizer.Utilities.Tests
         }
 
         [Fact]
+        public void LocksTheItemsOfOrderIniFirstInTheirOrder()
+        {
+            string album = Path.Combine(root, "album");
+            string dest = Path.Combine(root, "dest");
+            Directory.CreateDirectory(dest);
+            string cover = MakeFile(album, "cover.jpg", "cover");
+            MakeFile(album, "z.jpg", "z");
+            MakeFile(Path.Combine(album, "day1"), "a.jpg", "a");
+            MakeFile(Path.Combine(album, "day2"), "b.jpg", "b");
+            File.WriteAllLines(Path.Combine(album, "order.ini"), new string[] { cover, Path.Combine(album, "day2"), Path.Combine(album, "day1") });
+            int lockBeginNum = 5;
+
+            int errors;
+            using (XmlWriter writer = XmlWriter.Create(new StringBuilder()))
+            {
+                errors = DirectoryLocker.PrepareLockDictionary(album, writer, ref lockBeginNum, dest);
+            }
+
+            Assert.Equal(0, errors);
+            Assert.Equal(new string[] { Path.Combine(dest, "PB0005_cover.jpg"), Path.Combine(dest, "PB0006_b.jpg"), Path.Combine(dest, "PB0007_a.jpg"), Path.Combine(dest, "PB0008_z.jpg") }, SortedFiles(dest));
+            Assert.Equal(9, lockBeginNum);
+        }
+
+        [Fact]
         public void CountsAndReportsAPictureThatCannotBeMoved()
         {
             string source = Path.Combine(root, "source");
