@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
-using PictureOrganizer.Utilities;
 using Xunit;
 
 namespace PictureOrganizer.Utilities.Tests
