@@ -32,13 +32,14 @@ namespace PictureOrganizer.Utilities
             return supportFormat.Contains(format.ToLower());
         }
 
-        private static bool MoveFile(string sourceFile, string destFile)
+        private static bool MoveFile(string sourceFile, ref string destFile)
         {
             int id = 0;
+            string takenFile = destFile;
             while (File.Exists(destFile))
             {
                 string sid = string.Format("{0:D2}", ++id);
-                destFile = Path.Combine(Path.GetDirectoryName(destFile), Path.GetFileNameWithoutExtension(destFile) + sid + Path.GetExtension(destFile));
+                destFile = Path.Combine(Path.GetDirectoryName(takenFile), Path.GetFileNameWithoutExtension(takenFile) + sid + Path.GetExtension(takenFile));
             }
 
             try
@@ -63,15 +64,16 @@ namespace PictureOrganizer.Utilities
         {
             string sLockNum = string.Format("{0:D4}", lockNum);
             string fileName = prefix + sLockNum + "_" + Path.GetFileName(path);
-            if (MoveFile(path, Path.Combine(destFolder, fileName)))
+            string destFile = Path.Combine(destFolder, fileName);
+            if (MoveFile(path, ref destFile))
             {
                 writer.WriteStartElement("file");
                 writer.WriteElementString("originalname", path);
-                writer.WriteElementString("lastname", Path.Combine(destFolder, fileName));
+                writer.WriteElementString("lastname", destFile);
                 writer.WriteEndElement();
                 if (OnLockFile != null)
                 {
-                    OnLockFile(path, Path.Combine(destFolder, fileName));
+                    OnLockFile(path, destFile);
                 }
                 return true;
             }
@@ -142,11 +144,12 @@ namespace PictureOrganizer.Utilities
             {
                 string sLockNum = string.Format("{0:D4}", lockBeginNum++);
                 string fileName = prefix + sLockNum + "_" + Path.GetFileName(childFile);
-                if (MoveFile(childFile, Path.Combine(destFolder, fileName)))
+                string destFile = Path.Combine(destFolder, fileName);
+                if (MoveFile(childFile, ref destFile))
                 {
                     if (OnLockFile != null)
                     {
-                        OnLockFile(childFile, Path.Combine(destFolder, fileName));
+                        OnLockFile(childFile, destFile);
                     }
                 }
                 else
@@ -263,7 +266,7 @@ namespace PictureOrganizer.Utilities
             writer.WriteEndElement();
 
             //防止資料夾被清空的情形
-            if (dirPath != destFolder)
+            if (dirPath != destFolder && Directory.GetFileSystemEntries(dirPath).Length == (File.Exists(iniPath) ? 1 : 0))
             {
                 Directory.Delete(dirPath, true);
             }

@@ -48,7 +48,7 @@ namespace PictureOrganizer.Utilities.Tests
             Directory.CreateDirectory(dest);
             string subPicture = MakeFile(sub, "a.jpg", "a");
             string picture = MakeFile(source, "b.JPEG", "b");
-            MakeFile(source, "c.txt", "c");
+            string text = MakeFile(source, "c.txt", "c");
             string first = Path.Combine(dest, "PB0001_a.jpg");
             string second = Path.Combine(dest, "PB0002_b.JPEG");
             List<string> moves = new List<string>();
@@ -66,7 +66,7 @@ namespace PictureOrganizer.Utilities.Tests
 
             Assert.Equal(0, errors);
             Assert.Equal(new string[] { first, second }, SortedFiles(dest));
-            Assert.False(Directory.Exists(source));
+            Assert.Equal(new string[] { text }, Directory.GetFileSystemEntries(source));
             Assert.Equal(new string[] { subPicture + ">" + first, picture + ">" + second }, moves);
             XmlDocument document = new XmlDocument();
             document.LoadXml(record.ToString());
@@ -121,6 +121,7 @@ namespace PictureOrganizer.Utilities.Tests
             Assert.Equal(0, errors);
             Assert.Equal(new string[] { Path.Combine(dest, "PB0005_cover.jpg"), Path.Combine(dest, "PB0006_b.jpg"), Path.Combine(dest, "PB0007_a.jpg"), Path.Combine(dest, "PB0008_z.jpg") }, SortedFiles(dest));
             Assert.Equal(9, lockBeginNum);
+            Assert.False(Directory.Exists(album));
         }
 
         [Fact]
@@ -128,7 +129,7 @@ namespace PictureOrganizer.Utilities.Tests
         {
             string source = Path.Combine(root, "source");
             string dest = Path.Combine(root, "missing");
-            MakeFile(source, "a.jpg", "a");
+            string picture = MakeFile(source, "a.jpg", "a");
             List<string> failed = new List<string>();
             DirectoryLocker.OnFailedLockFile = delegate (string sourcePath, string destPath)
             {
@@ -143,6 +144,7 @@ namespace PictureOrganizer.Utilities.Tests
 
             Assert.Equal(1, errors);
             Assert.Equal(new string[] { Path.Combine(dest, "PB0001_a.jpg") }, failed);
+            Assert.True(File.Exists(picture));
         }
 
         [Fact]
@@ -151,12 +153,33 @@ namespace PictureOrganizer.Utilities.Tests
             string source = Path.Combine(root, "source");
             string dest = Path.Combine(root, "dest");
             string taken = MakeFile(dest, "PB0001_a.jpg", "old");
+            MakeFile(dest, "PB0001_a01.jpg", "older");
             MakeFile(source, "a.jpg", "new");
+            string again = Path.Combine(root, "again");
+            MakeFile(again, "a.jpg", "again");
+            List<string> moves = new List<string>();
+            DirectoryLocker.OnLockFile = delegate (string sourcePath, string destPath)
+            {
+                moves.Add(destPath);
+            };
             int lockBeginNum = 1;
 
             Assert.Equal(0, DirectoryLocker.PrepareLockDictionaryWithoutRecord(source, ref lockBeginNum, dest));
-            Assert.Equal("new", File.ReadAllText(Path.Combine(dest, "PB0001_a01.jpg")));
+            StringBuilder record = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(record))
+            {
+                Assert.Equal(0, DirectoryLocker.PrepareLockDictionary(again, writer, dest));
+            }
+
+            string second = Path.Combine(dest, "PB0001_a02.jpg");
+            string third = Path.Combine(dest, "PB0001_a03.jpg");
+            Assert.Equal("new", File.ReadAllText(second));
+            Assert.Equal("again", File.ReadAllText(third));
             Assert.Equal("old", File.ReadAllText(taken));
+            Assert.Equal(new string[] { second, third }, moves);
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(record.ToString());
+            Assert.Equal(third, document.SelectSingleNode("folder/file/lastname").InnerText);
         }
 
         [Fact]
