@@ -200,8 +200,7 @@ namespace PictureOrganizer.Utilities
                 {
                     fsRead = new FileStream(iniPath, FileMode.Open);
                     srFileReader = new StreamReader(fsRead);
-                    string line;
-                    line = srFileReader.ReadLine();
+                    string line = srFileReader.ReadLine();
                     while (line != null)
                     {
                         if (Directory.Exists(Path.Combine(dirPath, Path.GetFileName(line))))
